@@ -49,6 +49,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     {
         PdfTool = new PdfToolViewModel(_settings, ShowToast);
         Stamps.Load();
+        // The preview window adds stamps to the library too, so HasStamps follows the list itself.
+        Stamps.Items.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasStamps));
         ColorModes = [new(ColorMode.Color, "Color"), new(ColorMode.Grayscale, "Grayscale"), new(ColorMode.BlackWhite, "Black & White")];
         SetResolutions(StandardResolutions, _settings.Dpi);
         ScanAreas = [new(ScanArea.Entire, "Entire Scan Area"), new(ScanArea.A4, "A4 (210 × 297 mm)"), new(ScanArea.A5, "A5 (148 × 210 mm)"), new(ScanArea.Letter, "Letter (8.5 × 11 in)"), new(ScanArea.Legal, "Legal (8.5 × 14 in)")];
@@ -186,7 +188,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 failed.Add(Path.GetFileName(file));
             }
         }
-        OnPropertyChanged(nameof(HasStamps));
         if (failed.Count > 0)
         {
             ErrorMessage = "Could not open: " + string.Join(", ", failed);
@@ -217,7 +218,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
             }
         }
         Stamps.Remove(stamp);
-        OnPropertyChanged(nameof(HasStamps));
     }
 
     // ---- UI state ----

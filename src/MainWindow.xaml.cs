@@ -242,6 +242,20 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    // Files dropped on the page list outside a card are added as pages, like Add files.
+    private void Pages_DragOver(object sender, DragEventArgs e)
+    {
+        e.Effects = !_vm.IsBusy && e.Data.GetDataPresent(DataFormats.FileDrop)
+            ? DragDropEffects.Copy : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    private async void Pages_Drop(object sender, DragEventArgs e)
+    {
+        e.Handled = true;
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] items) await _vm.AddFilesAsync(items);
+    }
+
     private void OpenPreview(ScanPage page)
     {
         new PreviewWindow(_vm.Pages, _vm.Pages.IndexOf(page), _vm.Stamps, _vm.StampsAutoTransparent)

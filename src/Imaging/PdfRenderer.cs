@@ -38,7 +38,7 @@ public static class PdfRenderer
     /// A4 dimensions. Returns the count.
     /// </summary>
     public static async Task<int> ConvertToPngAsync(string pdfPath, string outDir, int dpi,
-        bool autoOrient, IProgress<(int Page, int Total)>? progress, CancellationToken cancel)
+        bool autoOrient, IProgress<(int Page, int Total)>? progress = null, CancellationToken cancel = default)
     {
         using OpenedPdf doc = await OpenAsync(pdfPath);
         int count = (int)doc.Document.PageCount;
@@ -70,7 +70,7 @@ public static class PdfRenderer
     /// preview pane fills in page by page instead of waiting for the whole document.
     /// </summary>
     public static async Task RenderPagesAsync(string pdfPath, int dpi,
-        IProgress<BitmapSource> onPage, CancellationToken cancel)
+        IProgress<BitmapSource> onPage, CancellationToken cancel = default)
     {
         using OpenedPdf doc = await OpenAsync(pdfPath);
         int count = (int)doc.Document.PageCount;

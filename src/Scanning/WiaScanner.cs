@@ -46,7 +46,7 @@ public static class WiaScanner
 
     /// <summary>Lists scanners and all-in-ones.</summary>
     public static Task<IReadOnlyList<ScannerInfo>> ListScannersAsync() =>
-        RunSta(() =>
+        RunSta<IReadOnlyList<ScannerInfo>>(() =>
         {
             var result = new List<ScannerInfo>();
             dynamic manager = CreateManager();
