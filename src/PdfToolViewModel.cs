@@ -93,6 +93,8 @@ public sealed class PdfToolViewModel : INotifyPropertyChanged
     private async Task ConvertAsync()
     {
         var jobs = Jobs.Where(j => j.IsSelected).ToList();
+        // All of them wait their turn, so after a cancel the ones not reached read Queued again.
+        foreach (var job in jobs) job.State = PdfJobState.Queued;
         string folder = OutputFolder!;
         int dpi = Dpi;
         bool autoOrient = AutoOrient;
@@ -103,7 +105,6 @@ public sealed class PdfToolViewModel : INotifyPropertyChanged
         {
             foreach (var job in jobs)
             {
-                // Jobs not started yet stay queued after a cancel.
                 if (cancel.IsCancellationRequested) break;
                 job.State = PdfJobState.Converting;
                 job.Status = "Starting…";
