@@ -40,20 +40,12 @@ public static class ImageAdjust
             }
             for (int i = row; i < row + w * 3; i += 3)
             {
+                // With saturation 0 the factor is 1, and each channel comes back as it went in.
                 int b = table[px[i]], g = table[px[i + 1]], r = table[px[i + 2]];
-                if (saturation != 0)
-                {
-                    double grey = 0.299 * r + 0.587 * g + 0.114 * b;
-                    px[i] = Clamp(grey + (b - grey) * factor);
-                    px[i + 1] = Clamp(grey + (g - grey) * factor);
-                    px[i + 2] = Clamp(grey + (r - grey) * factor);
-                }
-                else
-                {
-                    px[i] = (byte)b;
-                    px[i + 1] = (byte)g;
-                    px[i + 2] = (byte)r;
-                }
+                double grey = 0.299 * r + 0.587 * g + 0.114 * b;
+                px[i] = Clamp(grey + (b - grey) * factor);
+                px[i + 1] = Clamp(grey + (g - grey) * factor);
+                px[i + 2] = Clamp(grey + (r - grey) * factor);
             }
         }
 
