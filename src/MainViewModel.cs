@@ -601,6 +601,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     private void CompactSelectionOrder()
     {
+        // An unselected page holds no number, so one restored by Undo takes the next number when
+        // it is picked again instead of keeping its old one.
+        foreach (var page in Pages.Where(p => !p.IsSelected)) page.SelectionOrder = 0;
         var n = 0;
         foreach (var page in SelectedInOrder()) page.SelectionOrder = ++n;
     }
