@@ -217,7 +217,14 @@ public sealed class MainViewModel : INotifyPropertyChanged
                 page.Stamps.Remove(placement);
             }
         }
-        Stamps.Remove(stamp);
+        try
+        {
+            Stamps.Remove(stamp);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            ErrorMessage = $"Could not delete \"{stamp.Name}\": {ex.Message}";
+        }
     }
 
     // ---- UI state ----

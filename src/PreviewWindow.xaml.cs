@@ -110,7 +110,7 @@ public partial class PreviewWindow : Window
         return (sp.X * PageCanvas.Width, sp.Y * PageCanvas.Height, w, w * HeightRatio(sp));
     }
 
-    private double HeightRatio(StampPlacement sp) => sp.Stamp.Aspect * (Dpi(Page.Image.DpiX) / Dpi(Page.Image.DpiY));
+    private double HeightRatio(StampPlacement sp) => sp.Stamp.Aspect;
 
     private static void Place(FrameworkElement element, double cx, double cy, double angle)
     {

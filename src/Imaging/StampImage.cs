@@ -69,9 +69,9 @@ public static class StampImage
             foreach (StampPlacement sp in stamps)
             {
                 double w = sp.Width * pageW;
-                // Height follows the stamp aspect in physical units; the dpiX/dpiY factor keeps a
-                // stamp square when the page's horizontal and vertical resolutions differ.
-                double h = w * sp.Stamp.Aspect * (dpiX / dpiY);
+                // Height follows the stamp aspect; DIPs are the same physical unit on both axes,
+                // so a stamp stays square whatever the page's horizontal and vertical resolutions.
+                double h = w * sp.Stamp.Aspect;
                 // X and Y are the stamp center as fractions of the page, so 0.5, 0.5 is the page
                 // center.
                 double cx = sp.X * pageW, cy = sp.Y * pageH;

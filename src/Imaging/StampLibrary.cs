@@ -67,10 +67,11 @@ public sealed class StampLibrary
 
     public void Remove(Stamp stamp)
     {
-        // The entry is removed from the list even if deleting the file fails.
-        Items.Remove(stamp);
+        // The file goes first: one that cannot be deleted (locked, no access) throws and keeps
+        // the stamp listed, as it would come back on the next load.
         try { File.Delete(stamp.Path); }
-        catch { /* already gone — the list entry is what matters */ }
+        catch (DirectoryNotFoundException) { /* already gone — the list entry is what matters */ }
+        Items.Remove(stamp);
     }
 
     private static BitmapSource LoadImage(string file)
