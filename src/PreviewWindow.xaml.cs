@@ -107,10 +107,8 @@ public partial class PreviewWindow : Window
     private (double Cx, double Cy, double W, double H) Geometry(StampPlacement sp)
     {
         double w = sp.Width * PageCanvas.Width;
-        return (sp.X * PageCanvas.Width, sp.Y * PageCanvas.Height, w, w * HeightRatio(sp));
+        return (sp.X * PageCanvas.Width, sp.Y * PageCanvas.Height, w, w * sp.Stamp.Aspect);
     }
-
-    private double HeightRatio(StampPlacement sp) => sp.Stamp.Aspect;
 
     private static void Place(FrameworkElement element, double cx, double cy, double angle)
     {
@@ -206,7 +204,7 @@ public partial class PreviewWindow : Window
             case DragMode.Resize:
                 // The corner follows the pointer: half the diagonal is its distance from the
                 // centre, and the aspect holds.
-                double k = HeightRatio(_selected);
+                double k = _selected.Stamp.Aspect;
                 double w = 2 * (p - new Point(cx, cy)).Length / Math.Sqrt(1 + k * k);
                 _selected.Width = Math.Max(MinStampWidth, w / PageCanvas.Width);
                 break;
