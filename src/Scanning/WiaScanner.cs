@@ -73,9 +73,9 @@ public static class WiaScanner
             dynamic props = device.Properties;
 
             dynamic? caps = FindProperty(props, DocumentHandlingCapabilities);
-            // With no capabilities property the value 2 is assumed, which is the flatbed flag, so
-            // the device is offered as glass only. A reported value of 0 is also treated as glass.
-            int flags = caps is null ? 2 : Convert.ToInt32(caps.Value);
+            // With no capabilities property the flatbed flag is assumed, so the device is offered
+            // as glass only. A reported value of 0 is also treated as glass.
+            int flags = caps is null ? FlatbedFlag : Convert.ToInt32(caps.Value);
             if ((flags & FlatbedFlag) != 0 || flags == 0)
                 sources.Add(PaperSource.Glass);
             if ((flags & FeederFlag) != 0)
@@ -92,7 +92,7 @@ public static class WiaScanner
             {
                 // Resolutions are read from the first item, not the device, because resolution is
                 // an item property; any failure here leaves the list empty.
-                dynamic item = ((dynamic)device.Items)[1];
+                dynamic item = device.Items[1];
                 dpi = AllowedValues(FindProperty(item.Properties, HorizontalResolution));
             }
             catch
@@ -317,11 +317,11 @@ public static class WiaScanner
         byte[] pixels = new byte[stride * pixelsOnly.PixelHeight];
         pixelsOnly.CopyPixels(pixels, stride, 0);
 
-        BitmapSource dpend = BitmapSource.Create(
+        BitmapSource result = BitmapSource.Create(
             pixelsOnly.PixelWidth, pixelsOnly.PixelHeight,
             dpi, dpi, pixelsOnly.Format, null, pixels, stride);
-        dpend.Freeze();
-        return dpend;
+        result.Freeze();
+        return result;
     }
 
     // --- Late binding ----------------------------------------------------------
@@ -360,7 +360,7 @@ public static class WiaScanner
     }
 
     /// <summary>A property by its ID, because its display name is localised.</summary>
-    [SuppressMessage("Performance", "CA1851:Possible multiple enumerations", Justification = "WIA @properties is a live view; re-enumerate intentionally.")]
+    [SuppressMessage("Performance", "CA1851:Possible multiple enumerations", Justification = "WIA Properties is a live view; re-enumerate intentionally.")]
     private static dynamic? FindProperty(dynamic properties, int id)
     {
         // Lookup is by ID because display names vary with the system language.
@@ -376,7 +376,7 @@ public static class WiaScanner
     /// A property by its English name.
     /// </summary>
     [SuppressMessage("Performance", "CA1851:Possible multiple enumerations", Justification =
-        "WIA @properties is a live COM view; each walk re-reads current values, so enumerate per call.")]
+        "WIA Properties is a live COM view; each walk re-reads current values, so enumerate per call.")]
     private static dynamic? FindProperty(dynamic properties, string name)
     {
         foreach (dynamic property in properties)
