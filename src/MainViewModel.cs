@@ -246,7 +246,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public bool HasPages => Pages.Count > 0;
     public int SelectedCount => Pages.Count(p => p.IsSelected);
-    public string SelectionSuffix => $" / {Pages.Count} {"Selected"}";
+    public string SelectionSuffix => $" / {Pages.Count} Selected";
 
     /// <summary>Selected pages in the order the user picked them.</summary>
     public List<ScanPage> SelectedInOrder() =>
@@ -527,9 +527,6 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private void RotateSelected(int degrees)
     {
         foreach (var p in Pages.Where(p => p.IsSelected)) p.Rotate(degrees);
-        // Clearing IsSelected after removal means the handlers are already unhooked, so the
-        // selection order is not recompacted per page. The pages keep their SelectionOrder values,
-        // and the insert on undo recompacts them.
         IsDirty = true;
     }
 
@@ -541,6 +538,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
         if (selected.Count == 0) return;
         // Remove from the end so the remaining indices stay valid.
         for (var i = selected.Count - 1; i >= 0; i--) Pages.RemoveAt(selected[i].Index);
+        // Clearing IsSelected after removal means the handlers are already unhooked, so the
+        // selection order is not recompacted per page; the insert on undo recompacts them.
         foreach (var (_, page) in selected) page.IsSelected = false;
         _lastDeleted = selected;
         IsDirty = true;
